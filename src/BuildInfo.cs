@@ -1,3 +1,8 @@
+using BetterSpawn;
+using MelonLoader;
+
+[assembly: MelonInfo(typeof(BetterSpawnMod), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author)]
+
 namespace BetterSpawn
 {
     internal static class BuildInfo
