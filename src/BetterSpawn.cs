@@ -255,12 +255,12 @@ namespace BetterSpawn
 
         private static float Pref(MelonPreferences_Entry<float> entry, float fallback)
         {
-            return entry == null ? fallback : (entry.Value as float? ?? fallback);
+            return entry == null ? fallback : entry.Value;
         }
 
         private static int Pref(MelonPreferences_Entry<int> entry, int fallback)
         {
-            return entry == null ? fallback : (entry.Value as int? ?? fallback);
+            return entry == null ? fallback : entry.Value;
         }
 
         /// <summary>
