@@ -82,7 +82,7 @@ namespace BetterSpawn
             };
             float[] defaults = { 150f, 130f, 110f, 90f, 70f };
 
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < Cooldown.Length; i++)
             {
                 // The identifier "CooldownH1".."CooldownH5" is the saved key, so renaming it drops
                 // users' stored values.
